@@ -98,6 +98,37 @@ namespace Bus_Servo_Terminal
             UNDEFINE,
         };
 
+        /// <summary>
+        /// The command codes as the operate page names them; each has the value of the const
+        /// above that sends the same command.
+        /// </summary>
+        public enum Servo_CMD : uint
+        {
+            SERVO_MOVE_TIME_WRITE = MainWindow.SERVO_MOVE_TIME_WRITE,
+            SERVO_MOVE_TIME_READ = MainWindow.SERVO_MOVE_TIME_READ,
+            SERVO_MOVE_TIME_WAIT_READ = MainWindow.SERVO_MOVE_TIME_WAIT_READ,
+            SERVO_ID_READ = MainWindow.SERVO_ID_READ,
+            SERVO_POS_OFFSET_READ = MainWindow.SERVO_ANGLE_OFFSET_READ,
+            SERVO_ANGLE_LIMIT_READ = MainWindow.SERVO_ANGLE_LIMIT_READ,
+            SERVO_VIN_LIMIT_READ = MainWindow.SERVO_VIN_LIMIT_READ,
+            SERVO_TEMP_MAX_LIMIT_READ = MainWindow.SERVO_TEMP_MAX_LIMIT_READ,
+            SERVO_TEMP_READ = MainWindow.SERVO_TEMP_READ,
+            SERVO_VIN_READ = MainWindow.SERVO_VIN_READ,
+            SERVO_POS_READ = MainWindow.SERVO_POS_READ,
+            SERVO_OR_MOTOR_MODE_WRITE = MainWindow.SERVO_OR_MOTOR_MODE_WRITE,
+            SERVO_OR_MOTOR_MODE_READ = MainWindow.SERVO_OR_MOTOR_MODE_READ,
+            SERVO_LOAD_OR_UNLOAD_WRITE = MainWindow.SERVO_LOAD_OR_UNLOAD_WRITE,
+            SERVO_LOAD_OR_UNLOAD_READ = MainWindow.SERVO_LOAD_OR_UNLOAD_READ,
+            SERVO_LED_CTRL_READ = MainWindow.SERVO_LED_CTRL_READ,
+            SERVO_LED_ERROR_READ = MainWindow.SERVO_LED_ERROR_READ,
+            SERVO_TAKE_HDW_VERSION = MainWindow.SERVO_VERSION_READ,
+            // No const list has a speed read and nothing sends it; 46 only keeps it apart from
+            // the other reads that operate accepts.
+            SERVO_SPEED_READ = 46,
+            SERVO_ADC_READ = MainWindow.SERVO_CURRENT_READ,
+            SERVO_ADC_READ_NEW = MainWindow.SERVO_DISTANCE_READ,
+        };
+
         public static MainWindow.SERVO_STATUS servoStatus = SERVO_STATUS.UNDEFINE;
         public static UInt32 versionID = 0x00;
         public static UInt32 newVersionID = 0x96;
