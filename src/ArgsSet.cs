@@ -612,9 +612,9 @@ namespace Bus_Servo_Terminal
             tempAdjust.Value = m_TempMax;
         }
         /// <summary>
-        /// 254 checks the breathing button. A level of 0..253 moves the slider, which raises the
-        /// ValueChanged handler when the value differs; that handler sends the colour back and
-        /// clears both radio buttons.
+        /// 254 checks the breathing button and 255 the no-change button. A level of 0..253 moves
+        /// the slider, which raises the ValueChanged handler when the value differs; that handler
+        /// sends the colour back and clears both radio buttons.
         /// </summary>
         private void UpdateRGBValue()
         {
@@ -624,7 +624,7 @@ namespace Bus_Servo_Terminal
                 rBreaCheck.IsChecked = true;
             }
             else if(rValue == 255){
-                rNoChangeCheck.IsChecked = false;
+                rNoChangeCheck.IsChecked = true;
             }
             else
             {
@@ -639,7 +639,7 @@ namespace Bus_Servo_Terminal
             }
             else if (gValue == 255)
             {
-                gNoChangeCheck.IsChecked = false;
+                gNoChangeCheck.IsChecked = true;
             }
             else
             {
@@ -654,7 +654,7 @@ namespace Bus_Servo_Terminal
             }
             else if (bValue == 255)
             {
-                bNoChangeCheck.IsChecked = false;
+                bNoChangeCheck.IsChecked = true;
             }
             else
             {
