@@ -67,7 +67,8 @@ namespace Bus_Servo_Terminal
 
         /// <summary>
         /// Set by UpdateDev so the slider change caused by a value read from the servo is not sent
-        /// back to it; deviationChange clears it after skipping one change.
+        /// back to it; deviationChange clears it after skipping one change, and UpdateDev after
+        /// its assignment.
         /// </summary>
         private bool noSendDev = false;
         /// <summary>
@@ -368,9 +369,10 @@ namespace Bus_Servo_Terminal
             idBox.Text = "1";
             m_DevOffset = 0;
             // Must be set before devSlider.Value, so deviationChange treats this reset as already
-            // sent.
+            // sent, and cleared after it, since a slider already at 0 raises no change.
             forceDev0 = true;
             devSlider.Value = 0;
+            forceDev0 = false;
             m_AngleMin = 0;
             minAngleAdjust.Value = 0;
 
@@ -544,9 +546,10 @@ namespace Bus_Servo_Terminal
         {
             readStatus |= 0x02;
             // Marks the coming slider change as read-back, so deviationChange does not send it to
-            // the servo.
+            // the servo; cleared after it, since an unchanged value raises no change.
             noSendDev = true;
             devSlider.Value = m_DevOffset;
+            noSendDev = false;
         }
         private void UpdateAngle()
         {
@@ -1101,7 +1104,8 @@ namespace Bus_Servo_Terminal
         }
         /// <summary>
         /// Accepts a reply only with all of these: the 0x55 0x55 header, byte [2] below 255, a
-        /// length byte [3] below 8, and a command [4] from the read list below.
+        /// length byte [3] below 8, a command [4] from the read list below, and a checksum at
+        /// [3] + 2 that matches.
         /// </summary>
         public bool CheckCmdAvalid(byte[] rxData)
         {
@@ -1138,7 +1142,7 @@ namespace Bus_Servo_Terminal
                         }
 
                         SumCheck = ~SumCheck & 0x000000ff;
-                        return true;
+                        return SumCheck == rxData[rxData[3] + 2];
                     default:
                         return false;
                 }
@@ -1674,6 +1678,8 @@ namespace Bus_Servo_Terminal
             if (MainWindow.versionID >= MainWindow.newVersionID)
             {
                 MainWindow.makeAndSendCmd(CMD_SAVE_MAX_POWER_CURRENT, CMD_READ_ID_UNIFIED, -65536, -65536);
+                Thread.Sleep(50);
+                MainWindow.makeAndSendCmd(CMD_SET_MAX_POWER_CURRENT, CMD_READ_ID_UNIFIED, currentPower, -65536);
                 Thread.Sleep(50);
             }
 
