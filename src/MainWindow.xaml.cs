@@ -259,7 +259,11 @@ namespace Bus_Servo_Terminal
                 }
                 catch
                 {
+                    // The timer stops while the box is shown, so a port that keeps failing does
+                    // not stack a new box every tick.
+                    readDataTimer.Stop();
                     MessageBox.Show(TryFindResource("open_fail") as string);
+                    readDataTimer.Start();
                     return;
                 }
                 WaitClose = false;
@@ -270,21 +274,23 @@ namespace Bus_Servo_Terminal
             }
             else
             {
-                // The port has vanished. This only needs to act if we still think it is connected.
+                // The port has vanished, so a later reconnect is allowed again. The rest only
+                // needs to act if we still think it is connected.
+                clickDisconnect = false;
                 if (!connectStatus)
                     return;
-                clickDisconnect = false;
                 try
                 {
                     // connectStatus is cleared before Close so WriteData and ReadData return early
-                    // instead of touching a closing port.
+                    // instead of touching a closing port. The button and LED change first, since
+                    // closing a removed adapter can throw.
                     WaitClose = true;
                     connectStatus = false;
-                    ComPort.Close();
                     WaitClose = true;
                     OpenCloseBtn.Content = TryFindResource("open_com") as string;
                     ConnectLed.Source = new BitmapImage(new Uri("/Resources/red.png", UriKind.Relative));
                     mSerialCom.Clear();
+                    ComPort.Close();
                 }
                 catch
                 {
@@ -434,8 +440,8 @@ namespace Bus_Servo_Terminal
         static int lengthThread = 0;
         /// <summary>
         /// Builds the same frame as makeAndSendCmd, but into the static dataThreadSend and
-        /// lengthThread. A new thread sends them, so the bytes go out after this method has
-        /// returned and are read from those shared fields at that moment.
+        /// lengthThread. A new thread sends a copy of them, so the bytes go out after this method
+        /// has returned and a later call cannot change them first.
         /// </summary>
         public static void makeAndSendCmdThread(UInt32 cmdType, UInt32 ID, int arg1 = UNDEFINECMD, int arg2 = UNDEFINECMD)
         {
@@ -475,7 +481,7 @@ namespace Bus_Servo_Terminal
             lengthThread = length + 3;
             dataThreadSend[length + 2] = (byte)checkSum;
             Thread cpuProcess = new Thread(WriteDataThread);
-            cpuProcess.Start();
+            cpuProcess.Start(dataThreadSend.Take(lengthThread).ToArray());
         }
 
         /// <summary>
@@ -580,13 +586,13 @@ namespace Bus_Servo_Terminal
         /// <summary>
         /// Failures are ignored here because there is no caller to report them to.
         /// </summary>
-        public static void WriteDataThread()
+        public static void WriteDataThread(object frame)
         {
             if (!connectStatus)
                 return;
             try
             {
-                ComPort.Write(dataThreadSend, 0, lengthThread);
+                ComPort.Write((byte[])frame, 0, ((byte[])frame).Length);
             }
             catch
             {
