@@ -40,7 +40,7 @@ namespace Bus_Servo_Terminal
         private int oldServoSpeed = 0;
         /// <summary>
         /// Set before timeSlider is moved in code to 30000, so timeSliderChange skips exactly that
-        /// change.
+        /// change, and cleared after it, since a slider already at 30000 raises none.
         /// </summary>
         private bool timeSliderNoChange = false;
 
@@ -69,7 +69,8 @@ namespace Bus_Servo_Terminal
         public int count = 0;
         private bool readVersionFail = false;
         /// <summary>
-        /// Set by clickPos to suppress one send in posSliderChange.
+        /// Set by clickPos to suppress one send in posSliderChange, and cleared once its slider
+        /// change is done.
         /// </summary>
         private bool noSendPosCmd = false;
 
@@ -80,8 +81,10 @@ namespace Bus_Servo_Terminal
             InitializeComponent();
             this.ShowsNavigationUI = false;
             // Started after InitializeComponent, so the controls the UI updates touch already
-            // exist.
+            // exist. As a background thread it does not keep the process alive once the window
+            // closes.
             Thread statusThread = new Thread(new ThreadStart(StatusCheck));
+            statusThread.IsBackground = true;
             statusThread.Start();
 
             IDBox.PreviewMouseWheel += new MouseWheelEventHandler(ID_MouseChange);
@@ -141,6 +144,8 @@ namespace Bus_Servo_Terminal
                     posTBx.Text = "500";
                     servoPos = 500;
                 }
+                // Cleared here too, since a slider already at the centre raises no change.
+                noSendPosCmd = false;
                 MainWindow.makeAndSendCmd((uint)MainWindow.Servo_CMD.SERVO_MOVE_TIME_WRITE, servoID, (int)(posSlider.Value), (int)(servoTime));
             }
         }
@@ -332,6 +337,12 @@ namespace Bus_Servo_Terminal
                         Task.Factory.StartNew(()=>UpdateVersion(false),new System.Threading.CancellationTokenSource().Token,TaskCreationOptions.None,this._syncContextTaskScheduler).Wait();
                     }
                 } // 读取温度
+                // A servo that gave no version must answer a read in this cycle to stay
+                // OLD_NO_REBACK; if none answers, the check after the reads marks it not connected.
+                if (readVersionFail)
+                {
+                    MainWindow.servoStatus = MainWindow.SERVO_STATUS.NOT_CONNNECT;
+                }
                 MainWindow.makeAndSendCmd((uint)MainWindow.Servo_CMD.SERVO_TEMP_READ, servoID, -65536, -65536);
                 Thread.Sleep(50);
                 if (MainWindow.ReadData(rxData) == 0)
@@ -418,7 +429,7 @@ namespace Bus_Servo_Terminal
                 {
                     Task.Factory.StartNew(()=>UpdatePos(false),new System.Threading.CancellationTokenSource().Token,TaskCreationOptions.None,this._syncContextTaskScheduler).Wait();
                 }
-                // The version failed and no read above left the status at OLD_NO_REBACK, so the
+                // The version failed and no read above set the status to OLD_NO_REBACK, so the
                 // servo is treated as not connected.
                 if (readVersionFail && (MainWindow.servoStatus != MainWindow.SERVO_STATUS.OLD_NO_REBACK))
                 {
@@ -589,7 +600,7 @@ namespace Bus_Servo_Terminal
         {
             UInt32 calChecksum = 0;
             // A frame must open with two 0x55 bytes, have an ID below 255 in byte 2 and a length
-            // below 8 in byte 3; byte 4 is the command.
+            // below 8 in byte 3; byte 4 is the command, and byte 3 + 2 the checksum.
             if (rxData[0] == 0x55 && rxData[1] == 0x55 && rxData[2] < 255
                 && rxData[3] < 8)
             {
@@ -622,7 +633,7 @@ namespace Bus_Servo_Terminal
                         }
                         calChecksum = ~calChecksum;
                         calChecksum = calChecksum & 0xff;
-                        return true;
+                        return calChecksum == rxData[rxData[3] + 2];
                     default:
                         return false;
                 }
@@ -796,21 +807,21 @@ namespace Bus_Servo_Terminal
         }
         private void editIDLostFocus(object sender, RoutedEventArgs e)
         {
-            if (IDBox.Text.Length == 0 || Convert.ToInt32(IDBox.Text) > MAX_ID || Convert.ToInt32(IDBox.Text) < 0)
+            try
             {
-                IDBox.Text = Convert.ToString(servoID);
+                if (IDBox.Text.Length == 0 || Convert.ToInt32(IDBox.Text) > MAX_ID || Convert.ToInt32(IDBox.Text) < 0)
+                {
+                    IDBox.Text = Convert.ToString(servoID);
 
-            }
-            else
-            {
-                try
+                }
+                else
                 {
                     servoID = Convert.ToUInt32(IDBox.Text);
                 }
-                catch
-                {
-                    MessageBox.Show(this.TryFindResource("value_erro") as string);
-                }
+            }
+            catch
+            {
+                MessageBox.Show(this.TryFindResource("value_erro") as string);
             }
         }
         private void editIDChange(object sender, TextChangedEventArgs e)
@@ -861,7 +872,41 @@ namespace Bus_Servo_Terminal
                 e.Handled = true;
             if (e.Key == Key.Return)
             {
-                if (edit.Text.Length == 0 || Convert.ToInt32(IDBox.Text) > MAX_TIME || Convert.ToInt32(IDBox.Text) < 0)
+                try
+                {
+                    if (edit.Text.Length == 0 || Convert.ToInt32(edit.Text) > MAX_TIME || Convert.ToInt32(edit.Text) < 0)
+                    {
+                        edit.Text = Convert.ToString(servoTime);
+                    }
+                    else
+                    {
+                        servoTime = Convert.ToUInt32(edit.Text);
+                        if (timeSlider != null)
+                        {
+                            if (servoTime < 30000)
+                                timeSlider.Value = servoTime;
+                            else
+                            {
+                                timeSliderNoChange = true;
+                                timeSlider.Value = 30000;
+                                timeSliderNoChange = false;
+                            }
+
+                        }
+                    }
+                }
+                catch
+                {
+                    MessageBox.Show(this.TryFindResource("value_erro") as string);
+                }
+            }
+        }
+        private void timeLostFocus(object sender, RoutedEventArgs e)
+        {
+            TextBox edit = sender as TextBox;
+            try
+            {
+                if (edit.Text.Length == 0 || Convert.ToInt32(edit.Text) > MAX_TIME || Convert.ToInt32(edit.Text) < 0)
                 {
                     edit.Text = Convert.ToString(servoTime);
                 }
@@ -874,36 +919,18 @@ namespace Bus_Servo_Terminal
                             timeSlider.Value = servoTime;
                         else
                         {
+                            // At exactly 30000, the flag keeps timeSliderChange from writing back
+                            // to the box and servoTime.
                             timeSliderNoChange = true;
                             timeSlider.Value = 30000;
+                            timeSliderNoChange = false;
                         }
-
                     }
                 }
             }
-        }
-        private void timeLostFocus(object sender, RoutedEventArgs e)
-        {
-            TextBox edit = sender as TextBox;
-            if (edit.Text.Length == 0 || Convert.ToInt32(edit.Text) > MAX_TIME || Convert.ToInt32(edit.Text) < 0)
+            catch
             {
-                edit.Text = Convert.ToString(servoTime);
-            }
-            else
-            {
-                servoTime = Convert.ToUInt32(edit.Text);
-                if (timeSlider != null)
-                {
-                    if (servoTime < 30000)
-                        timeSlider.Value = servoTime;
-                    else
-                    {
-                        // At exactly 30000, the flag keeps timeSliderChange from writing back to
-                        // the box and servoTime.
-                        timeSliderNoChange = true;
-                        timeSlider.Value = 30000;
-                    }
-                }
+                MessageBox.Show(this.TryFindResource("value_erro") as string);
             }
         }
         private void timeChange(object sender, TextChangedEventArgs e)
@@ -921,13 +948,20 @@ namespace Bus_Servo_Terminal
             }
             if (myTextChanges[0].AddedLength > 0)
             {
-                // Same digit and range rule as the ID box, with MAX_TIME. servoTime itself is only
-                // taken on Enter or focus loss.
-                if (!dataOk || Convert.ToInt32(edit.Text) > MAX_TIME)
+                try
                 {
-                    edit.Text = edit.Text.Remove(offset, myTextChanges[0].AddedLength);
-                    edit.Select(offset, 0);
+                    // Same digit and range rule as the ID box, with MAX_TIME. servoTime itself is
+                    // only taken on Enter or focus loss.
+                    if (!dataOk || Convert.ToInt32(edit.Text) > MAX_TIME)
+                    {
+                        edit.Text = edit.Text.Remove(offset, myTextChanges[0].AddedLength);
+                        edit.Select(offset, 0);
 
+                    }
+                }
+                catch
+                {
+                    MessageBox.Show(this.TryFindResource("value_erro") as string);
                 }
             }
         }
@@ -974,13 +1008,13 @@ namespace Bus_Servo_Terminal
         private void posLostFocus(object sender, RoutedEventArgs e)
         {
             TextBox edit = sender as TextBox;
-            if (edit.Text.Length == 0 || Convert.ToInt32(edit.Text) > MAX_ANGLE || Convert.ToInt32(edit.Text) < 0)
+            try
             {
-                edit.Text = Convert.ToString(servoPos);
-            }
-            else
-            {
-                try
+                if (edit.Text.Length == 0 || Convert.ToInt32(edit.Text) > MAX_ANGLE || Convert.ToInt32(edit.Text) < 0)
+                {
+                    edit.Text = Convert.ToString(servoPos);
+                }
+                else
                 {
                     servoPos = Convert.ToInt32(edit.Text);
                     if (posSlider != null)
@@ -990,10 +1024,10 @@ namespace Bus_Servo_Terminal
                         posSlider.Value = servoPos;
                     }
                 }
-                catch
-                {
-                    MessageBox.Show(this.TryFindResource("value_erro") as string);
-                }
+            }
+            catch
+            {
+                MessageBox.Show(this.TryFindResource("value_erro") as string);
             }
         }
         private void posChange(object sender, TextChangedEventArgs e)
