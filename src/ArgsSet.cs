@@ -1219,7 +1219,7 @@ namespace Bus_Servo_Terminal
 
             if (changes[0].AddedLength > 0)
             {
-                if (!isNumberic || Convert.ToInt32(edit.Text) > 253)
+                if (!isNumberic || !int.TryParse(edit.Text, out int id) || id > 253)
                 {
                     edit.Text = edit.Text.Remove(offset, changes[0].AddedLength);
                     edit.Select(offset, 0);
@@ -1299,17 +1299,20 @@ namespace Bus_Servo_Terminal
                     devSlider.Value = m_DevOffset;}
                 edit.Text = "0";
             }
-            else if (edit.Text.Length == 0 || edit.Text == "-" || Convert.ToInt32(edit.Text) > MAX_DEV || Convert.ToInt32(edit.Text) < MIN_DEV)
-            {
-                    edit.Text = Convert.ToString(m_DevOffset);
-            }else
+            else
             {
                 try
                 {
-                    m_DevOffset = Convert.ToInt32(edit.Text);
-                    if (devSlider != null){
-                        inputDevFlag = true;
-                        devSlider.Value = m_DevOffset;}
+                    if (edit.Text.Length == 0 || edit.Text == "-" || Convert.ToInt32(edit.Text) > MAX_DEV || Convert.ToInt32(edit.Text) < MIN_DEV)
+                    {
+                        edit.Text = Convert.ToString(m_DevOffset);
+                    }else
+                    {
+                        m_DevOffset = Convert.ToInt32(edit.Text);
+                        if (devSlider != null){
+                            inputDevFlag = true;
+                            devSlider.Value = m_DevOffset;}
+                    }
                 }catch{
                     MessageBox.Show(TryFindResource("value_erro") as string);
                 }
@@ -1953,7 +1956,7 @@ namespace Bus_Servo_Terminal
 
             if (changes[0].AddedLength > 0)
             {
-                if (!isNumberic || Convert.ToInt32(edit.Text) > 253)
+                if (!isNumberic || !int.TryParse(edit.Text, out int id) || id > 253)
                 {
                     edit.Text = edit.Text.Remove(offset, changes[0].AddedLength);
                     edit.Select(offset, 0);
@@ -2028,7 +2031,7 @@ namespace Bus_Servo_Terminal
 
             if (changes[0].AddedLength > 0)
             {
-                if (!isNumberic || Convert.ToInt32(edit.Text) > 253)
+                if (!isNumberic || !int.TryParse(edit.Text, out int id) || id > 253)
                 {
                     edit.Text = edit.Text.Remove(offset, changes[0].AddedLength);
                     edit.Select(offset, 0);
