@@ -581,7 +581,7 @@ namespace Bus_Servo_Terminal
             readStatus |= 0x20;
             if (data < 8)
             {
-                if ((data & WARN_VOLTAGE) != 0)
+                if ((data & WARN_OVERHEAT) != 0)
                 {
                     limitTemp.IsChecked = true;
                 }
@@ -590,7 +590,7 @@ namespace Bus_Servo_Terminal
                     limitTemp.IsChecked = false;
                 }
 
-                if ((data & WARN_ANGLE) != 0)
+                if ((data & WARN_VOLTAGE) != 0)
                 {
                     limitVol.IsChecked = true;
                 }
@@ -599,7 +599,7 @@ namespace Bus_Servo_Terminal
                     limitVol.IsChecked = false;
                 }
 
-                if ((data & WARN_OVERHEAT) != 0)
+                if ((data & WARN_ANGLE) != 0)
                 {
                     limitRun.IsChecked = true;
                 }
@@ -1005,9 +1005,9 @@ namespace Bus_Servo_Terminal
         /// <summary>
         /// These are the alarm bits as stored in m_LedWarning; all three set gives 7.
         /// </summary>
-        private const int WARN_VOLTAGE = 1;        //超电压检测
-        private const int WARN_ANGLE = 2;          //堵转角度超限
-        private const int WARN_OVERHEAT = 4;       //过温检测
+        private const int WARN_OVERHEAT = 1;       //过温检测
+        private const int WARN_VOLTAGE = 2;        //超电压检测
+        private const int WARN_ANGLE = 4;          //堵转角度超限
 
         /// <summary>
         /// Returns the value carried by a reply frame. It returns -65536 when the frame is rejected
