@@ -263,7 +263,8 @@ namespace Bus_Servo_Terminal
 
         /// <summary>
         /// Does nothing while disconnected. Sends 1 when switching to the off image and 0 when
-        /// switching to the on image; -65536 fills the parameter slots this command does not use.
+        /// switching to the on image; UNDEFINECMD fills the parameter slot this command does not
+        /// use.
         /// </summary>
         private void LedControlClick(object sender, RoutedEventArgs e)
         {
@@ -274,14 +275,14 @@ namespace Bus_Servo_Terminal
             {
                 ledStatus = false;
                 m_LedStatus = 1;
-                MainWindow.makeAndSendCmd(CMD_LED_CTRL, servoID, 1, -65536);
+                MainWindow.makeAndSendCmd(CMD_LED_CTRL, servoID, 1, MainWindow.UNDEFINECMD);
                 LedStatusLed.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(@"/Resources/ledoff.png", UriKind.Relative));
             }
             else
             {
                 ledStatus = true;
                 m_LedStatus = 0;
-                MainWindow.makeAndSendCmd(CMD_LED_CTRL, servoID, 0, -65536);
+                MainWindow.makeAndSendCmd(CMD_LED_CTRL, servoID, 0, MainWindow.UNDEFINECMD);
                 LedStatusLed.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(@"/Resources/ledon.png", UriKind.Relative));
             }
         }
@@ -347,7 +348,7 @@ namespace Bus_Servo_Terminal
         {
             new Thread(WriteSysOtherValue).Start();
             m_DevOffset = 0;
-            MainWindow.makeAndSendCmd(CMD_SERVO_OFFSET_WRITE, servoID, m_DevOffset, -65536);
+            MainWindow.makeAndSendCmd(CMD_SERVO_OFFSET_WRITE, servoID, m_DevOffset, MainWindow.UNDEFINECMD);
 
             if(MainWindow.versionID >= MainWindow.newVersionID)
             {
@@ -416,12 +417,12 @@ namespace Bus_Servo_Terminal
             Array.Clear(rxBuffer, 0, rxBuffer.Length);
 
             //读ID
-            MainWindow.makeAndSendCmd(CMD_ID_READ, CMD_READ_ID_UNIFIED, -65536, -65536);
+            MainWindow.makeAndSendCmd(CMD_ID_READ, CMD_READ_ID_UNIFIED, MainWindow.UNDEFINECMD, MainWindow.UNDEFINECMD);
             Thread.Sleep(readSleep);
-            if (MainWindow.ReadData(rxBuffer) == 0)
+            if (MainWindow.ReadData(rxBuffer) == MainWindow.READDATASUCCESS)
             {
                 dataTemp = AnalyseData(rxBuffer);
-                if ((dataTemp != -65536) && (dataTemp < CMD_ID_BROADCAST))
+                if ((dataTemp != MainWindow.UNDEFINECMD) && (dataTemp < CMD_ID_BROADCAST))
                 {
                     servoID = (uint)dataTemp;
                     Task.Factory.StartNew(() => UpdateID(), new CancellationTokenSource().Token, TaskCreationOptions.None, _syncContextTaskScheduler).Wait();
@@ -430,13 +431,13 @@ namespace Bus_Servo_Terminal
             Thread.Sleep(readSleep);
 
             //读offset
-            MainWindow.makeAndSendCmd(CMD_SERVO_OFFSET_READ, servoID, -65536, -65536);
+            MainWindow.makeAndSendCmd(CMD_SERVO_OFFSET_READ, servoID, MainWindow.UNDEFINECMD, MainWindow.UNDEFINECMD);
             Thread.Sleep(readSleep);
-            if (MainWindow.ReadData(rxBuffer) == 0)
+            if (MainWindow.ReadData(rxBuffer) == MainWindow.READDATASUCCESS)
             {
                 dataTemp = AnalyseData(rxBuffer);
                 Array.Clear(rxBuffer, 0, rxBuffer.Length);
-                if (dataTemp != -65536)
+                if (dataTemp != MainWindow.UNDEFINECMD)
                 {
                     m_DevOffset = dataTemp;
                     Task.Factory.StartNew(() => UpdateDev(), new CancellationTokenSource().Token, TaskCreationOptions.None, _syncContextTaskScheduler).Wait();
@@ -445,9 +446,9 @@ namespace Bus_Servo_Terminal
             Thread.Sleep(readSleep);
 
             //读角度范围
-            MainWindow.makeAndSendCmd(CMD_ANGLE_LIMIT_READ, servoID, -65536, -65536);
+            MainWindow.makeAndSendCmd(CMD_ANGLE_LIMIT_READ, servoID, MainWindow.UNDEFINECMD, MainWindow.UNDEFINECMD);
             Thread.Sleep(readSleep);
-            if (MainWindow.ReadData(rxBuffer) == 0)
+            if (MainWindow.ReadData(rxBuffer) == MainWindow.READDATASUCCESS)
             {
                 dataTemp = AnalyseData(rxBuffer);
                 Array.Clear(rxBuffer, 0, rxBuffer.Length);
@@ -455,9 +456,9 @@ namespace Bus_Servo_Terminal
             Thread.Sleep(readSleep);
 
             //读电压限制
-            MainWindow.makeAndSendCmd(CMD_VIN_LIMIT_READ, servoID, -65536, -65536);
+            MainWindow.makeAndSendCmd(CMD_VIN_LIMIT_READ, servoID, MainWindow.UNDEFINECMD, MainWindow.UNDEFINECMD);
             Thread.Sleep(readSleep);
-            if (MainWindow.ReadData(rxBuffer) == 0)
+            if (MainWindow.ReadData(rxBuffer) == MainWindow.READDATASUCCESS)
             {
                 dataTemp = AnalyseData(rxBuffer);
                 Array.Clear(rxBuffer, 0, rxBuffer.Length);
@@ -465,13 +466,13 @@ namespace Bus_Servo_Terminal
             Thread.Sleep(readSleep);
 
             //读最大温度限制
-            MainWindow.makeAndSendCmd(CMD_TEMP_MAX_LIMIT_READ, servoID, -65536, -65536);
+            MainWindow.makeAndSendCmd(CMD_TEMP_MAX_LIMIT_READ, servoID, MainWindow.UNDEFINECMD, MainWindow.UNDEFINECMD);
             Thread.Sleep(readSleep);
-            if (MainWindow.ReadData(rxBuffer) == 0)
+            if (MainWindow.ReadData(rxBuffer) == MainWindow.READDATASUCCESS)
             {
                 dataTemp = AnalyseData(rxBuffer);
                 Array.Clear(rxBuffer, 0, rxBuffer.Length);
-                if (dataTemp != -65536)
+                if (dataTemp != MainWindow.UNDEFINECMD)
                 {
                     m_TempMax = dataTemp;
                     Task.Factory.StartNew(() => UpdateTemp(), new CancellationTokenSource().Token, TaskCreationOptions.None, _syncContextTaskScheduler).Wait();
@@ -480,13 +481,13 @@ namespace Bus_Servo_Terminal
             Thread.Sleep(readSleep);
 
             //读LED开关状态
-            MainWindow.makeAndSendCmd(CMD_LED_CTRL_READ, servoID, -65536, -65536);
+            MainWindow.makeAndSendCmd(CMD_LED_CTRL_READ, servoID, MainWindow.UNDEFINECMD, MainWindow.UNDEFINECMD);
             Thread.Sleep(readSleep);
-            if (MainWindow.ReadData(rxBuffer) == 0)
+            if (MainWindow.ReadData(rxBuffer) == MainWindow.READDATASUCCESS)
             {
                 dataTemp = AnalyseData(rxBuffer);
                 Array.Clear(rxBuffer, 0, rxBuffer.Length);
-                if (dataTemp != -65536)
+                if (dataTemp != MainWindow.UNDEFINECMD)
                 {
                     if (dataTemp == 0)
                     {
@@ -504,13 +505,13 @@ namespace Bus_Servo_Terminal
             Thread.Sleep(readSleep);
 
             //读LED报警
-            MainWindow.makeAndSendCmd(CMD_LED_ERROR_READ, servoID, -65536, -65536);
+            MainWindow.makeAndSendCmd(CMD_LED_ERROR_READ, servoID, MainWindow.UNDEFINECMD, MainWindow.UNDEFINECMD);
             Thread.Sleep(readSleep);
-            if (MainWindow.ReadData(rxBuffer) == 0)
+            if (MainWindow.ReadData(rxBuffer) == MainWindow.READDATASUCCESS)
             {
                 dataTemp = AnalyseData(rxBuffer);
                 Array.Clear(rxBuffer, 0, rxBuffer.Length);
-                if (dataTemp != -65536)
+                if (dataTemp != MainWindow.UNDEFINECMD)
                 {
                     m_LedWarning = dataTemp;
                     Task.Factory.StartNew(() => setWarning(m_LedWarning), new CancellationTokenSource().Token, TaskCreationOptions.None, _syncContextTaskScheduler).Wait();
@@ -520,9 +521,9 @@ namespace Bus_Servo_Terminal
             if(MainWindow.versionID >= MainWindow.newVersionID)
             {
                 //读RGB值
-                MainWindow.makeAndSendCmd(CMD_RGB_READ, servoID, -65536, -65536);
+                MainWindow.makeAndSendCmd(CMD_RGB_READ, servoID, MainWindow.UNDEFINECMD, MainWindow.UNDEFINECMD);
                 Thread.Sleep(readSleep);
-                if (MainWindow.ReadData(rxBuffer) == 0)
+                if (MainWindow.ReadData(rxBuffer) == MainWindow.READDATASUCCESS)
                 {
                     dataTemp = AnalyseData(rxBuffer);
                     Array.Clear(rxBuffer, 0, rxBuffer.Length);
@@ -829,13 +830,13 @@ namespace Bus_Servo_Terminal
             byte[] readxBuffer = new byte[ARGS_GET_CMD_BYTES];
             Array.Clear(readxBuffer, 0, readxBuffer.Length);
             
-            MainWindow.makeAndSendCmd(CMD_ID_WRITE, CMD_READ_ID_UNIFIED, (int)servoID, -65536);
+            MainWindow.makeAndSendCmd(CMD_ID_WRITE, CMD_READ_ID_UNIFIED, (int)servoID, MainWindow.UNDEFINECMD);
             Thread.Sleep(50);
 
             //在发下去src代码都固件前先获取舵机数据
-            MainWindow.makeAndSendCmd(CMD_SERVO_VERSION_READ, servoID, -65536, -65536);
+            MainWindow.makeAndSendCmd(CMD_SERVO_VERSION_READ, servoID, MainWindow.UNDEFINECMD, MainWindow.UNDEFINECMD);
             Thread.Sleep(readSleep);
-            if (MainWindow.ReadData(readxBuffer) == 0)
+            if (MainWindow.ReadData(readxBuffer) == MainWindow.READDATASUCCESS)
             {
                 if (readxBuffer[4] == CMD_SERVO_VERSION_READ)
                 {
@@ -853,29 +854,29 @@ namespace Bus_Servo_Terminal
             {
                 int pars0 = m_DevOffset & 0xFF;
                 int pars1 = ((m_DevOffset) >> 8) & 0xFF;
-                MainWindow.makeAndSend3_2Cmd(CMD_SERVO_OFFSET_WRITE, servoID, pars0, pars1, -65536);
+                MainWindow.makeAndSend3_2Cmd(CMD_SERVO_OFFSET_WRITE, servoID, pars0, pars1, MainWindow.UNDEFINECMD);
             }
             else
             {
-                MainWindow.makeAndSendCmd(CMD_SERVO_OFFSET_WRITE, servoID, m_DevOffset, -65536);
+                MainWindow.makeAndSendCmd(CMD_SERVO_OFFSET_WRITE, servoID, m_DevOffset, MainWindow.UNDEFINECMD);
             }
             MainWindow.makeAndSendCmd(CMD_ANGLE_LIMIT_WRITE, servoID, m_AngleMin, m_AngelMax);
             Thread.Sleep(50);
             // The limits go out in millivolts; 4.5 V becomes 4500.
             MainWindow.makeAndSendCmd(CMD_VIN_LIMIT_WRITE, servoID, (int)(VolMin_Temp * 1000), (int)(VolMax_Temp * 1000));
             Thread.Sleep(50);
-            MainWindow.makeAndSendCmd(CMD_TEMP_MAX_LIMIT_WRITE, servoID, m_TempMax, -65536);
+            MainWindow.makeAndSendCmd(CMD_TEMP_MAX_LIMIT_WRITE, servoID, m_TempMax, MainWindow.UNDEFINECMD);
             Thread.Sleep(50);
-            MainWindow.makeAndSendCmd(CMD_LED_ERROR_WRITE, servoID, m_LedWarning, -65536);
+            MainWindow.makeAndSendCmd(CMD_LED_ERROR_WRITE, servoID, m_LedWarning, MainWindow.UNDEFINECMD);
             Thread.Sleep(50);
 
             if(MainWindow.versionID >= MainWindow.newVersionID)
             {
                 MainWindow.makeAndSend3_1Cmd(CMD_SERVO_RGB_SET, servoID, (int)rValue, (int)gValue, (int)bValue);
                 Thread.Sleep(50);
-                MainWindow.makeAndSendCmd(CMD_SAVE_MAX_POWER_CURRENT, servoID, -65536, -65536);
+                MainWindow.makeAndSendCmd(CMD_SAVE_MAX_POWER_CURRENT, servoID, MainWindow.UNDEFINECMD, MainWindow.UNDEFINECMD);
                 Thread.Sleep(50);
-                MainWindow.makeAndSendCmd(CMD_SET_MAX_POWER_CURRENT, servoID, currentPower, -65536);
+                MainWindow.makeAndSendCmd(CMD_SET_MAX_POWER_CURRENT, servoID, currentPower, MainWindow.UNDEFINECMD);
                 Thread.Sleep(50);
             }
 
@@ -960,9 +961,9 @@ namespace Bus_Servo_Terminal
         public void WriteSysOtherValue()
         {
             MainWindow.mut.WaitOne();
-            MainWindow.makeAndSendCmd(CMD_SERVO_OFFSET_WRITE, 1, 0, -65536);
+            MainWindow.makeAndSendCmd(CMD_SERVO_OFFSET_WRITE, 1, 0, MainWindow.UNDEFINECMD);
             Thread.Sleep(80);
-            MainWindow.makeAndSendCmd(CMD_LED_CTRL, 1, 0, -65536);
+            MainWindow.makeAndSendCmd(CMD_LED_CTRL, 1, 0, MainWindow.UNDEFINECMD);
             MainWindow.mut.ReleaseMutex();
         }
 
@@ -1010,10 +1011,10 @@ namespace Bus_Servo_Terminal
         private const int WARN_ANGLE = 4;          //堵转角度超限
 
         /// <summary>
-        /// Returns the value carried by a reply frame. It returns -65536 when the frame is rejected
-        /// or the command is unknown. It also returns -65536 for angle limits, voltage limits and
-        /// colour, whose results are stored straight into the fields. Those three cases post a UI
-        /// update and Wait() for it, so this method must not run on the UI thread.
+        /// Returns the value carried by a reply frame. It returns UNDEFINECMD when the frame is
+        /// rejected or the command is unknown. It also returns UNDEFINECMD for angle limits, voltage
+        /// limits and colour, whose results are stored straight into the fields. Those three cases
+        /// post a UI update and Wait() for it, so this method must not run on the UI thread.
         /// </summary>
         public int AnalyseData(byte[] rxData)
         {
@@ -1092,15 +1093,15 @@ namespace Bus_Servo_Terminal
                     case CMD_GET_MAX_POWER_CURRENT:
                         return rxData[5];
                     default:
-                        return -65536;
+                        return MainWindow.UNDEFINECMD;
                 }
             }
             else
             {
-                return -65536;
+                return MainWindow.UNDEFINECMD;
             }
             // Reached only by the cases that break after storing their result.
-            return -65536;
+            return MainWindow.UNDEFINECMD;
         }
         /// <summary>
         /// Accepts a reply only with all of these: the 0x55 0x55 header, byte [2] below 255, a
@@ -1462,11 +1463,11 @@ namespace Bus_Servo_Terminal
                         {
                             int pars0 = m_DevOffset & 0xFF;
                             int pars1 = ((m_DevOffset) >> 8) & 0xFF;
-                            MainWindow.makeAndSend3_2Cmd(CMD_SERVO_OFFSET_WRITE, servoID, pars0, pars1, -65536);
+                            MainWindow.makeAndSend3_2Cmd(CMD_SERVO_OFFSET_WRITE, servoID, pars0, pars1, MainWindow.UNDEFINECMD);
                         }
                         else
                         {
-                            MainWindow.makeAndSendCmd(CMD_SERVO_OFFSET_WRITE, servoID, m_DevOffset, -65536);
+                            MainWindow.makeAndSendCmd(CMD_SERVO_OFFSET_WRITE, servoID, m_DevOffset, MainWindow.UNDEFINECMD);
                         }
                     }
                     else
@@ -1475,11 +1476,11 @@ namespace Bus_Servo_Terminal
                         {
                             int pars0 = m_DevOffset & 0xFF;
                             int pars1 = ((m_DevOffset) >> 8) & 0xFF;
-                            MainWindow.makeAndSend3_2Cmd(CMD_SERVO_OFFSET_WRITE, servoID, pars0, pars1, -65536);
+                            MainWindow.makeAndSend3_2Cmd(CMD_SERVO_OFFSET_WRITE, servoID, pars0, pars1, MainWindow.UNDEFINECMD);
                         }
                         else
                         {
-                            MainWindow.makeAndSendCmd(CMD_SERVO_OFFSET_WRITE, servoID, m_DevOffset, -65536);
+                            MainWindow.makeAndSendCmd(CMD_SERVO_OFFSET_WRITE, servoID, m_DevOffset, MainWindow.UNDEFINECMD);
                         }
                     }
                 }
@@ -1656,14 +1657,14 @@ namespace Bus_Servo_Terminal
             {
                 int pars0 = m_DevOffset & 0xFF;
                 int pars1 = ((m_DevOffset) >> 8) & 0xFF;
-                MainWindow.makeAndSend3_2Cmd(CMD_SERVO_OFFSET_WRITE, CMD_READ_ID_UNIFIED, pars0, pars1, -65536);
+                MainWindow.makeAndSend3_2Cmd(CMD_SERVO_OFFSET_WRITE, CMD_READ_ID_UNIFIED, pars0, pars1, MainWindow.UNDEFINECMD);
             }
             else
             {
-                MainWindow.makeAndSendCmd(CMD_SERVO_OFFSET_WRITE, CMD_READ_ID_UNIFIED, m_DevOffset, -65536);
+                MainWindow.makeAndSendCmd(CMD_SERVO_OFFSET_WRITE, CMD_READ_ID_UNIFIED, m_DevOffset, MainWindow.UNDEFINECMD);
             }
 
-            MainWindow.makeAndSendCmd(CMD_ID_WRITE, CMD_READ_ID_UNIFIED, (int)servoID, -65536);
+            MainWindow.makeAndSendCmd(CMD_ID_WRITE, CMD_READ_ID_UNIFIED, (int)servoID, MainWindow.UNDEFINECMD);
             Thread.Sleep(50);
 
             MainWindow.makeAndSendCmd(CMD_ANGLE_LIMIT_WRITE, CMD_READ_ID_UNIFIED, m_AngleMin, m_AngelMax);
@@ -1672,17 +1673,17 @@ namespace Bus_Servo_Terminal
             MainWindow.makeAndSendCmd(CMD_VIN_LIMIT_WRITE, CMD_READ_ID_UNIFIED, (int)(VolMin_Temp * 1000), (int)(VolMax_Temp * 1000));
             Thread.Sleep(50);
 
-            MainWindow.makeAndSendCmd(CMD_TEMP_MAX_LIMIT_WRITE, CMD_READ_ID_UNIFIED, m_TempMax, -65536);
+            MainWindow.makeAndSendCmd(CMD_TEMP_MAX_LIMIT_WRITE, CMD_READ_ID_UNIFIED, m_TempMax, MainWindow.UNDEFINECMD);
             Thread.Sleep(50);
 
-            MainWindow.makeAndSendCmd(CMD_LED_ERROR_WRITE, CMD_READ_ID_UNIFIED, m_LedWarning, -65536);
+            MainWindow.makeAndSendCmd(CMD_LED_ERROR_WRITE, CMD_READ_ID_UNIFIED, m_LedWarning, MainWindow.UNDEFINECMD);
             Thread.Sleep(50);
 
             if (MainWindow.versionID >= MainWindow.newVersionID)
             {
-                MainWindow.makeAndSendCmd(CMD_SAVE_MAX_POWER_CURRENT, CMD_READ_ID_UNIFIED, -65536, -65536);
+                MainWindow.makeAndSendCmd(CMD_SAVE_MAX_POWER_CURRENT, CMD_READ_ID_UNIFIED, MainWindow.UNDEFINECMD, MainWindow.UNDEFINECMD);
                 Thread.Sleep(50);
-                MainWindow.makeAndSendCmd(CMD_SET_MAX_POWER_CURRENT, CMD_READ_ID_UNIFIED, currentPower, -65536);
+                MainWindow.makeAndSendCmd(CMD_SET_MAX_POWER_CURRENT, CMD_READ_ID_UNIFIED, currentPower, MainWindow.UNDEFINECMD);
                 Thread.Sleep(50);
             }
 
@@ -1708,8 +1709,9 @@ namespace Bus_Servo_Terminal
 
         /// <summary>
         /// Reads every setting from the connected servo into the fields and controls. Each step
-        /// sends a command, waits readSleep, and parses the reply only when ReadData returns 0. A
-        /// failed step leaves its readStatus bit clear, so readStatusTips lists it.
+        /// sends a command, waits readSleep, and parses the reply only when ReadData returns
+        /// READDATASUCCESS. A failed step leaves its readStatus bit clear, so readStatusTips lists
+        /// it.
         /// </summary>
         public void readSingleArgsThread()
         {
@@ -1722,12 +1724,12 @@ namespace Bus_Servo_Terminal
             Array.Clear(rxBuffer, 0, rxBuffer.Length);
 
             //读ID
-            MainWindow.makeAndSendCmd(CMD_ID_READ, CMD_READ_ID_UNIFIED, -65536, -65536);
+            MainWindow.makeAndSendCmd(CMD_ID_READ, CMD_READ_ID_UNIFIED, MainWindow.UNDEFINECMD, MainWindow.UNDEFINECMD);
             Thread.Sleep(readSleep);
-            if (MainWindow.ReadData(rxBuffer) == 0)
+            if (MainWindow.ReadData(rxBuffer) == MainWindow.READDATASUCCESS)
             {
                 dataTemp = AnalyseData(rxBuffer);
-                if ((dataTemp != -65536) && (dataTemp < CMD_ID_BROADCAST))
+                if ((dataTemp != MainWindow.UNDEFINECMD) && (dataTemp < CMD_ID_BROADCAST))
                 {
                     servoID = (uint)dataTemp;
                     // Wait() blocks this thread until the control is updated on the UI thread.
@@ -1737,9 +1739,9 @@ namespace Bus_Servo_Terminal
             Thread.Sleep(readSleep);
 
             //在发下去src代码都固件前先获取舵机数据
-            MainWindow.makeAndSendCmd(CMD_SERVO_VERSION_READ, servoID, -65536, -65536);
+            MainWindow.makeAndSendCmd(CMD_SERVO_VERSION_READ, servoID, MainWindow.UNDEFINECMD, MainWindow.UNDEFINECMD);
             Thread.Sleep(readSleep);
-            if (MainWindow.ReadData(rxBuffer) == 0)
+            if (MainWindow.ReadData(rxBuffer) == MainWindow.READDATASUCCESS)
             {
                 if (rxBuffer[4] == CMD_SERVO_VERSION_READ)
                 {
@@ -1751,13 +1753,13 @@ namespace Bus_Servo_Terminal
             Thread.Sleep(readSleep);
 
             //读offset
-            MainWindow.makeAndSendCmd(CMD_SERVO_OFFSET_READ, servoID, -65536, -65536);
+            MainWindow.makeAndSendCmd(CMD_SERVO_OFFSET_READ, servoID, MainWindow.UNDEFINECMD, MainWindow.UNDEFINECMD);
             Thread.Sleep(readSleep);
-            if (MainWindow.ReadData(rxBuffer) == 0)
+            if (MainWindow.ReadData(rxBuffer) == MainWindow.READDATASUCCESS)
             {
                 dataTemp = AnalyseData(rxBuffer);
                 Array.Clear(rxBuffer, 0, rxBuffer.Length);
-                if (dataTemp != -65536)
+                if (dataTemp != MainWindow.UNDEFINECMD)
                 {
                     m_DevOffset = dataTemp;
                     Task.Factory.StartNew(() => UpdateDev(), new CancellationTokenSource().Token, TaskCreationOptions.None, _syncContextTaskScheduler).Wait();
@@ -1766,12 +1768,12 @@ namespace Bus_Servo_Terminal
             Thread.Sleep(readSleep);
 
             //读角度范围
-            MainWindow.makeAndSendCmd(CMD_ANGLE_LIMIT_READ, servoID, -65536, -65536);
+            MainWindow.makeAndSendCmd(CMD_ANGLE_LIMIT_READ, servoID, MainWindow.UNDEFINECMD, MainWindow.UNDEFINECMD);
             Thread.Sleep(readSleep);
-            if (MainWindow.ReadData(rxBuffer) == 0)
+            if (MainWindow.ReadData(rxBuffer) == MainWindow.READDATASUCCESS)
             {
                 // AnalyseData stores m_AngleMin and m_AngelMax and updates the sliders itself,
-                // then returns -65536; here that value is not a failure sign. Voltage limits and
+                // then returns UNDEFINECMD; here that value is not a failure sign. Voltage limits and
                 // colour below work the same way.
                 dataTemp = AnalyseData(rxBuffer);
                 Array.Clear(rxBuffer, 0, rxBuffer.Length);
@@ -1779,9 +1781,9 @@ namespace Bus_Servo_Terminal
             Thread.Sleep(readSleep);
 
             //读电压限制
-            MainWindow.makeAndSendCmd(CMD_VIN_LIMIT_READ, servoID, -65536, -65536);
+            MainWindow.makeAndSendCmd(CMD_VIN_LIMIT_READ, servoID, MainWindow.UNDEFINECMD, MainWindow.UNDEFINECMD);
             Thread.Sleep(readSleep);
-            if (MainWindow.ReadData(rxBuffer) == 0)
+            if (MainWindow.ReadData(rxBuffer) == MainWindow.READDATASUCCESS)
             {
                 dataTemp = AnalyseData(rxBuffer);
                 Array.Clear(rxBuffer, 0, rxBuffer.Length);
@@ -1789,13 +1791,13 @@ namespace Bus_Servo_Terminal
             Thread.Sleep(readSleep);
 
             //读最大温度限制
-            MainWindow.makeAndSendCmd(CMD_TEMP_MAX_LIMIT_READ, servoID, -65536, -65536);
+            MainWindow.makeAndSendCmd(CMD_TEMP_MAX_LIMIT_READ, servoID, MainWindow.UNDEFINECMD, MainWindow.UNDEFINECMD);
             Thread.Sleep(readSleep);
-            if (MainWindow.ReadData(rxBuffer) == 0)
+            if (MainWindow.ReadData(rxBuffer) == MainWindow.READDATASUCCESS)
             {
                 dataTemp = AnalyseData(rxBuffer);
                 Array.Clear(rxBuffer, 0, rxBuffer.Length);
-                if (dataTemp != -65536)
+                if (dataTemp != MainWindow.UNDEFINECMD)
                 {
                     m_TempMax = dataTemp;
                     Task.Factory.StartNew(() => UpdateTemp(), new CancellationTokenSource().Token, TaskCreationOptions.None, _syncContextTaskScheduler).Wait();
@@ -1804,13 +1806,13 @@ namespace Bus_Servo_Terminal
             Thread.Sleep(readSleep);
 
             //读LED开关状态
-            MainWindow.makeAndSendCmd(CMD_LED_CTRL_READ, servoID, -65536, -65536);
+            MainWindow.makeAndSendCmd(CMD_LED_CTRL_READ, servoID, MainWindow.UNDEFINECMD, MainWindow.UNDEFINECMD);
             Thread.Sleep(readSleep);
-            if (MainWindow.ReadData(rxBuffer) == 0)
+            if (MainWindow.ReadData(rxBuffer) == MainWindow.READDATASUCCESS)
             {
                 dataTemp = AnalyseData(rxBuffer);
                 Array.Clear(rxBuffer, 0, rxBuffer.Length);
-                if (dataTemp != -65536)
+                if (dataTemp != MainWindow.UNDEFINECMD)
                 {
                     // 0 means on and 1 means off. Any other value keeps the previous state, but
                     // UpdateLed still marks the item as read.
@@ -1830,13 +1832,13 @@ namespace Bus_Servo_Terminal
             Thread.Sleep(readSleep);
 
             //读LED报警
-            MainWindow.makeAndSendCmd(CMD_LED_ERROR_READ, servoID, -65536, -65536);
+            MainWindow.makeAndSendCmd(CMD_LED_ERROR_READ, servoID, MainWindow.UNDEFINECMD, MainWindow.UNDEFINECMD);
             Thread.Sleep(readSleep);
-            if (MainWindow.ReadData(rxBuffer) == 0)
+            if (MainWindow.ReadData(rxBuffer) == MainWindow.READDATASUCCESS)
             {
                 dataTemp = AnalyseData(rxBuffer);
                 Array.Clear(rxBuffer, 0, rxBuffer.Length);
-                if (dataTemp != -65536)
+                if (dataTemp != MainWindow.UNDEFINECMD)
                 {
                     m_LedWarning = dataTemp;
                     Task.Factory.StartNew(() => setWarning(m_LedWarning), new CancellationTokenSource().Token, TaskCreationOptions.None, _syncContextTaskScheduler).Wait();
@@ -1846,9 +1848,9 @@ namespace Bus_Servo_Terminal
             if(MainWindow.versionID >= MainWindow.newVersionID)
             {
                 //读RGB值
-                MainWindow.makeAndSendCmd(CMD_RGB_READ, servoID, -65536, -65536);
+                MainWindow.makeAndSendCmd(CMD_RGB_READ, servoID, MainWindow.UNDEFINECMD, MainWindow.UNDEFINECMD);
                 Thread.Sleep(readSleep);
-                if (MainWindow.ReadData(rxBuffer) == 0)
+                if (MainWindow.ReadData(rxBuffer) == MainWindow.READDATASUCCESS)
                 {
                     dataTemp = AnalyseData(rxBuffer);
                     Array.Clear(rxBuffer, 0, rxBuffer.Length);
@@ -1856,13 +1858,13 @@ namespace Bus_Servo_Terminal
                 }
 
                 //读功率
-                MainWindow.makeAndSendCmd(CMD_GET_MAX_POWER_CURRENT, servoID, -65536, -65536);
+                MainWindow.makeAndSendCmd(CMD_GET_MAX_POWER_CURRENT, servoID, MainWindow.UNDEFINECMD, MainWindow.UNDEFINECMD);
                 Thread.Sleep(readSleep);
-                if (MainWindow.ReadData(rxBuffer) == 0)
+                if (MainWindow.ReadData(rxBuffer) == MainWindow.READDATASUCCESS)
                 {
                     dataTemp = AnalyseData(rxBuffer);
                     Array.Clear(rxBuffer, 0, rxBuffer.Length);
-                    if (dataTemp != -65536)
+                    if (dataTemp != MainWindow.UNDEFINECMD)
                     {
                         Task.Factory.StartNew(() => UpdateMaxPowerValue(dataTemp), new CancellationTokenSource().Token, TaskCreationOptions.None, _syncContextTaskScheduler).Wait();
                     }

@@ -281,9 +281,9 @@ namespace Bus_Servo_Terminal
                 // its own command before using the rest.
                 byte[] rxData = new byte[20];
                 Array.Clear(rxData, 0, rxData.Length);
-                // -65536 is the no-value marker returned by AnalyseData. It lies outside every 8-
-                // and 16-bit result that method can give.
-                int analyseData = -65536;
+                // UNDEFINECMD is the no-value marker returned by AnalyseData. It lies outside every
+                // 8- and 16-bit result that method can give.
+                int analyseData = MainWindow.UNDEFINECMD;
                 // Polling pauses while MainWindow.curMode is not 0, rechecking every 100 ms
                 // without taking the mutex.
                 if (MainWindow.curMode != 0)
@@ -295,11 +295,11 @@ namespace Bus_Servo_Terminal
                 // of one cycle run as one block under MainWindow.mut.
                 MainWindow.mut.WaitOne();
 
-                MainWindow.makeAndSendCmd((uint)MainWindow.Servo_CMD.SERVO_TAKE_HDW_VERSION, servoID, -65536, -65536); //显示版本号
-                // Each request gets 50 ms for the reply before ReadData; a return of 0 is taken to
-                // mean a frame arrived.
+                MainWindow.makeAndSendCmd((uint)MainWindow.Servo_CMD.SERVO_TAKE_HDW_VERSION, servoID, MainWindow.UNDEFINECMD, MainWindow.UNDEFINECMD); //显示版本号
+                // Each request gets 50 ms for the reply before ReadData; a return of READDATASUCCESS
+                // is taken to mean a frame arrived.
                 Thread.Sleep(50);
-                if (MainWindow.ReadData(rxData) == 0)
+                if (MainWindow.ReadData(rxData) == MainWindow.READDATASUCCESS)
                 {
                     // Comparing byte 4 with the command just sent drops a reply that belongs to a
                     // different request.
@@ -343,15 +343,15 @@ namespace Bus_Servo_Terminal
                 {
                     MainWindow.servoStatus = MainWindow.SERVO_STATUS.NOT_CONNNECT;
                 }
-                MainWindow.makeAndSendCmd((uint)MainWindow.Servo_CMD.SERVO_TEMP_READ, servoID, -65536, -65536);
+                MainWindow.makeAndSendCmd((uint)MainWindow.Servo_CMD.SERVO_TEMP_READ, servoID, MainWindow.UNDEFINECMD, MainWindow.UNDEFINECMD);
                 Thread.Sleep(50);
-                if (MainWindow.ReadData(rxData) == 0)
+                if (MainWindow.ReadData(rxData) == MainWindow.READDATASUCCESS)
                 {
                     if (rxData[4] == (uint)MainWindow.Servo_CMD.SERVO_TEMP_READ)
                     {
                         analyseData = this.AnalyseData(rxData);
 
-                        if (analyseData != -65536)
+                        if (analyseData != MainWindow.UNDEFINECMD)
                         {
                             currentTemp = analyseData;
                             Task.Factory.StartNew(()=>UpdateTemp(true),new System.Threading.CancellationTokenSource().Token,TaskCreationOptions.None,this._syncContextTaskScheduler).Wait();
@@ -374,15 +374,15 @@ namespace Bus_Servo_Terminal
                 }
                 // 300 ms between readings, on top of the 50 ms reply wait.
                 Thread.Sleep(300);
-                MainWindow.makeAndSendCmd((uint)MainWindow.Servo_CMD.SERVO_VIN_READ, servoID, -65536, -65536);
+                MainWindow.makeAndSendCmd((uint)MainWindow.Servo_CMD.SERVO_VIN_READ, servoID, MainWindow.UNDEFINECMD, MainWindow.UNDEFINECMD);
                 Thread.Sleep(50);
-                if (MainWindow.ReadData(rxData) == 0)
+                if (MainWindow.ReadData(rxData) == MainWindow.READDATASUCCESS)
                 {
                     if (rxData[4] == (uint)MainWindow.Servo_CMD.SERVO_VIN_READ)
                     {
                         analyseData = this.AnalyseData(rxData);
 
-                        if (analyseData != -65536)
+                        if (analyseData != MainWindow.UNDEFINECMD)
                         {
                             currentVol = analyseData;
                             Task.Factory.StartNew(()=>UpdateVoltage(true),new System.Threading.CancellationTokenSource().Token,TaskCreationOptions.None,this._syncContextTaskScheduler).Wait();
@@ -402,15 +402,15 @@ namespace Bus_Servo_Terminal
                     Task.Factory.StartNew(()=>UpdateVoltage(false),new System.Threading.CancellationTokenSource().Token,TaskCreationOptions.None,this._syncContextTaskScheduler).Wait();
                 }
                 Thread.Sleep(300);
-                MainWindow.makeAndSendCmd((uint)MainWindow.Servo_CMD.SERVO_POS_READ, servoID, -65536, -65536);
+                MainWindow.makeAndSendCmd((uint)MainWindow.Servo_CMD.SERVO_POS_READ, servoID, MainWindow.UNDEFINECMD, MainWindow.UNDEFINECMD);
                 Thread.Sleep(50);
-                if (MainWindow.ReadData(rxData) == 0)
+                if (MainWindow.ReadData(rxData) == MainWindow.READDATASUCCESS)
                 {
                     if (rxData[4] == (uint)MainWindow.Servo_CMD.SERVO_POS_READ)
                     {
                         analyseData = this.AnalyseData(rxData);
 
-                        if (analyseData != -65536)
+                        if (analyseData != MainWindow.UNDEFINECMD)
                         {
                             currentPos = analyseData;
                             Task.Factory.StartNew(()=>UpdatePos(true),new System.Threading.CancellationTokenSource().Token,TaskCreationOptions.None,this._syncContextTaskScheduler).Wait();
@@ -440,15 +440,15 @@ namespace Bus_Servo_Terminal
                 // where showDistance is made visible.
                 if (motorMode && (MainWindow.servoStatus == MainWindow.SERVO_STATUS.NEW))
                 {
-                    MainWindow.makeAndSendCmd((uint)MainWindow.Servo_CMD.SERVO_ADC_READ_NEW, servoID, -65536, -65536);
+                    MainWindow.makeAndSendCmd((uint)MainWindow.Servo_CMD.SERVO_ADC_READ_NEW, servoID, MainWindow.UNDEFINECMD, MainWindow.UNDEFINECMD);
                     Thread.Sleep(50);
-                    if (MainWindow.ReadData(rxData) == 0)
+                    if (MainWindow.ReadData(rxData) == MainWindow.READDATASUCCESS)
                     {
                         if (rxData[4] == (uint)MainWindow.Servo_CMD.SERVO_ADC_READ_NEW)
                         {
                             analyseData = this.AnalyseData(rxData);
 
-                            if (analyseData != -65536)
+                            if (analyseData != MainWindow.UNDEFINECMD)
                             {
                                 distance = analyseData;
                                 Task.Factory.StartNew(()=>UpdateDistance(true),new System.Threading.CancellationTokenSource().Token,TaskCreationOptions.None,this._syncContextTaskScheduler).Wait();
@@ -536,7 +536,7 @@ namespace Bus_Servo_Terminal
             }
         }
         /// <summary>
-        /// Turns a reply frame into a number, or -65536 when CheckCmdAvalid rejects the frame or
+        /// Turns a reply frame into a number, or UNDEFINECMD when CheckCmdAvalid rejects the frame or
         /// the command has no decoder here. Values start at rxData[5] and are stored low byte
         /// first.
         /// </summary>
@@ -587,11 +587,11 @@ namespace Bus_Servo_Terminal
                         }
                         return data32;
                     default:
-                        return -65536;
+                        return MainWindow.UNDEFINECMD;
                 }
             }
             else
-                return -65536;
+                return MainWindow.UNDEFINECMD;
         }
         /// <summary>
         /// 检查命令行有效性函数
@@ -651,13 +651,13 @@ namespace Bus_Servo_Terminal
             if (motorStaus == true)
             {
                 motorStaus = false;
-                MainWindow.makeAndSendCmd((uint)MainWindow.Servo_CMD.SERVO_LOAD_OR_UNLOAD_WRITE, servoID, 0, -65536);
+                MainWindow.makeAndSendCmd((uint)MainWindow.Servo_CMD.SERVO_LOAD_OR_UNLOAD_WRITE, servoID, 0, MainWindow.UNDEFINECMD);
                 motorStatusLed.Source = new BitmapImage(new Uri(@"/Resources/motoroff.png", UriKind.Relative));
             }
             else
             {
                 motorStaus = true;
-                MainWindow.makeAndSendCmd((uint)MainWindow.Servo_CMD.SERVO_LOAD_OR_UNLOAD_WRITE, servoID, 1, -65536);
+                MainWindow.makeAndSendCmd((uint)MainWindow.Servo_CMD.SERVO_LOAD_OR_UNLOAD_WRITE, servoID, 1, MainWindow.UNDEFINECMD);
                 motorStatusLed.Source = new BitmapImage(new Uri(@"/Resources/motoron.png", UriKind.Relative));
             }
         }
