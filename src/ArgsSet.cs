@@ -850,7 +850,7 @@ namespace Bus_Servo_Terminal
             // Offsets beyond ±125 go out as two bytes, the low and high byte of the two's
             // complement value. For -212 that gives 0x2C and 0xFF, the same layout AnalyseData
             // decodes.
-            if (m_DevOffset < -125 || m_DevOffset > 125)
+            if (m_DevOffset < MIN_DEV || m_DevOffset > MAX_DEV)
             {
                 int pars0 = m_DevOffset & 0xFF;
                 int pars1 = ((m_DevOffset) >> 8) & 0xFF;
@@ -1374,7 +1374,7 @@ namespace Bus_Servo_Terminal
 
         private void limitTempChecked(object sender, RoutedEventArgs e)
         {
-            m_LedWarning |= 0x01;
+            m_LedWarning |= WARN_OVERHEAT;
         }
 
         private void limitTempUnChecked(object sender, RoutedEventArgs e)
@@ -1387,7 +1387,7 @@ namespace Bus_Servo_Terminal
 
         private void limitVolChecked(object sender, RoutedEventArgs e)
         {
-            m_LedWarning |= 0x02;
+            m_LedWarning |= WARN_VOLTAGE;
         }
 
         private void limitVolUnChecked(object sender, RoutedEventArgs e)
@@ -1396,7 +1396,7 @@ namespace Bus_Servo_Terminal
         }
         private void limitRunChecked(object sender, RoutedEventArgs e)
         {
-            m_LedWarning |= 0x04;
+            m_LedWarning |= WARN_ANGLE;
         }
 
         private void limitRunUnChecked(object sender, RoutedEventArgs e)
@@ -1459,7 +1459,7 @@ namespace Bus_Servo_Terminal
                         // cannot be parsed.
                         m_DevOffsetBack = m_DevOffset;
                         inputDevFlag = false;
-                        if (m_DevOffset < -125 || m_DevOffset > 125)
+                        if (m_DevOffset < MIN_DEV || m_DevOffset > MAX_DEV)
                         {
                             int pars0 = m_DevOffset & 0xFF;
                             int pars1 = ((m_DevOffset) >> 8) & 0xFF;
@@ -1472,7 +1472,7 @@ namespace Bus_Servo_Terminal
                     }
                     else
                     {
-                        if (m_DevOffset < -125 || m_DevOffset > 125)
+                        if (m_DevOffset < MIN_DEV || m_DevOffset > MAX_DEV)
                         {
                             int pars0 = m_DevOffset & 0xFF;
                             int pars1 = ((m_DevOffset) >> 8) & 0xFF;
@@ -1653,7 +1653,7 @@ namespace Bus_Servo_Terminal
             Thread.Sleep(50);
 
             // Same one- or two-byte offset split as in setSingleArgsThread.
-            if (m_DevOffset < -125 || m_DevOffset > 125)
+            if (m_DevOffset < MIN_DEV || m_DevOffset > MAX_DEV)
             {
                 int pars0 = m_DevOffset & 0xFF;
                 int pars1 = ((m_DevOffset) >> 8) & 0xFF;
@@ -2109,7 +2109,7 @@ namespace Bus_Servo_Terminal
         {
             if(MainWindow.versionID >= MainWindow.newVersionID)
             {
-                maxAngleAdjust.Maximum = 1500;
+                maxAngleAdjust.Maximum = MAX_POS;
                 minAngleAdjust.Maximum = 1499;
                 letSetTitle.Visibility = Visibility.Visible;
                 letSetTitle2.Visibility = Visibility.Hidden;

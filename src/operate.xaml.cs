@@ -214,7 +214,7 @@ namespace Bus_Servo_Terminal
             }
             else
             {
-                if (servoPos > 0)
+                if (servoPos > MIN_ANGLE)
                 {
                     servoPos--;
                     pos.Text = Convert.ToString(servoPos);
@@ -883,12 +883,12 @@ namespace Bus_Servo_Terminal
                         servoTime = Convert.ToUInt32(edit.Text);
                         if (timeSlider != null)
                         {
-                            if (servoTime < 30000)
+                            if (servoTime < MAX_TIME)
                                 timeSlider.Value = servoTime;
                             else
                             {
                                 timeSliderNoChange = true;
-                                timeSlider.Value = 30000;
+                                timeSlider.Value = MAX_TIME;
                                 timeSliderNoChange = false;
                             }
 
@@ -915,14 +915,14 @@ namespace Bus_Servo_Terminal
                     servoTime = Convert.ToUInt32(edit.Text);
                     if (timeSlider != null)
                     {
-                        if (servoTime < 30000)
+                        if (servoTime < MAX_TIME)
                             timeSlider.Value = servoTime;
                         else
                         {
                             // At exactly 30000, the flag keeps timeSliderChange from writing back
                             // to the box and servoTime.
                             timeSliderNoChange = true;
-                            timeSlider.Value = 30000;
+                            timeSlider.Value = MAX_TIME;
                             timeSliderNoChange = false;
                         }
                     }
@@ -976,7 +976,7 @@ namespace Bus_Servo_Terminal
             {
                 try
                 {
-                    if (edit.Text.Length == 0 || Convert.ToInt32(edit.Text) > MAX_ANGLE || Convert.ToInt32(edit.Text) < 0)
+                    if (edit.Text.Length == 0 || Convert.ToInt32(edit.Text) > MAX_ANGLE || Convert.ToInt32(edit.Text) < MIN_ANGLE)
                     {
                         edit.Text = Convert.ToString(servoPos);
                     }
@@ -1010,7 +1010,7 @@ namespace Bus_Servo_Terminal
             TextBox edit = sender as TextBox;
             try
             {
-                if (edit.Text.Length == 0 || Convert.ToInt32(edit.Text) > MAX_ANGLE || Convert.ToInt32(edit.Text) < 0)
+                if (edit.Text.Length == 0 || Convert.ToInt32(edit.Text) > MAX_ANGLE || Convert.ToInt32(edit.Text) < MIN_ANGLE)
                 {
                     edit.Text = Convert.ToString(servoPos);
                 }
