@@ -1068,8 +1068,8 @@ namespace Bus_Servo_Terminal
                     case CMD_VIN_LIMIT_READ:
                         // Unsigned millivolts, low byte first; [5]=0x94 and [6]=0x11 give 4500,
                         // shown as 4.5 V.
-                        VolMin_Temp = (double)((rxData[6] * 256 + rxData[5]) / 1000.0);
-                        VolMax_Temp = (double)((rxData[8] * 256 + rxData[7]) / 1000.0);
+                        VolMin_Temp = (rxData[6] * 256 + rxData[5]) / 1000.0;
+                        VolMax_Temp = (rxData[8] * 256 + rxData[7]) / 1000.0;
                         Task.Factory.StartNew(() => UpdateVol(), new CancellationTokenSource().Token, TaskCreationOptions.None, _syncContextTaskScheduler).Wait();
                         break;
                     case CMD_TEMP_MAX_LIMIT_READ:
@@ -1115,7 +1115,7 @@ namespace Bus_Servo_Terminal
             {
                 uint commandAddr = rxData[4];
                 //判断命令符是否在命令列表内
-                switch ((int)commandAddr)
+                switch (commandAddr)
                 {
                     case CMD_MOVE_TIME_READ:
                     case CMD_MOVE_TIME_WAIT_READ:
@@ -1328,20 +1328,16 @@ namespace Bus_Servo_Terminal
         {
             TextBox edit = sender as TextBox;
             TextChange[] changes = new TextChange[e.Changes.Count];
-            byte[] dataBytes = new byte[edit.Text.Length];
-            bool isNumbericInt = true;
-            bool isNumberic = true;
             e.Changes.CopyTo(changes, 0);
             int offset = changes[0].Offset;
-            dataBytes = Encoding.Default.GetBytes(edit.Text);
 
             if (changes[0].AddedLength > 0)
             {
-                if (!isNumberic || edit.Text == "-") return;
+                if (edit.Text == "-") return;
 
                 try
                 {
-                    if (!isNumbericInt || Convert.ToInt32(edit.Text) > MAX_DEV || Convert.ToInt32(edit.Text) < MIN_DEV)
+                    if (Convert.ToInt32(edit.Text) > MAX_DEV || Convert.ToInt32(edit.Text) < MIN_DEV)
                     {
                         edit.Text = edit.Text.Remove(offset, changes[0].AddedLength);
                         edit.Select(offset, 0);

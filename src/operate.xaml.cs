@@ -828,7 +828,7 @@ namespace Bus_Servo_Terminal
         {
             TextBox edit = sender as TextBox;
             TextChange[] myTextChanges = new TextChange[e.Changes.Count];
-            byte[] data = new byte[(edit as TextBox).Text.Length];
+            byte[] data = new byte[edit.Text.Length];
             bool dataOk = true;
             e.Changes.CopyTo(myTextChanges, 0);
             // Only the first change is examined, and only insertions are checked; deletions always
@@ -937,7 +937,7 @@ namespace Bus_Servo_Terminal
         {
             TextBox edit = sender as TextBox;
             TextChange[] myTextChanges = new TextChange[e.Changes.Count];
-            byte[] data = new byte[(edit as TextBox).Text.Length];
+            byte[] data = new byte[edit.Text.Length];
             bool dataOk = true;
             e.Changes.CopyTo(myTextChanges, 0);
             int offset = myTextChanges[0].Offset;
@@ -1034,7 +1034,7 @@ namespace Bus_Servo_Terminal
         {
             TextBox edit = sender as TextBox;
             TextChange[] myTextChanges = new TextChange[e.Changes.Count];
-            byte[] data = new byte[(edit as TextBox).Text.Length];
+            byte[] data = new byte[edit.Text.Length];
             bool dataOk = true;
             e.Changes.CopyTo(myTextChanges, 0);
             int offset = myTextChanges[0].Offset;
@@ -1157,23 +1157,17 @@ namespace Bus_Servo_Terminal
         {
             TextBox edit = sender as TextBox;
             TextChange[] myTextChanges = new TextChange[e.Changes.Count];
-            byte[] data = new byte[(edit as TextBox).Text.Length];
-            bool dataOk = true;
-            bool dataOkk = true;
             e.Changes.CopyTo(myTextChanges, 0);
             int offset = myTextChanges[0].Offset;
-            data = System.Text.Encoding.Default.GetBytes(edit.Text);
 
             // Only the range -50..50 is checked on insertion. Text Convert.ToInt32 can't parse,
             // such as a lone "-", shows value_erro.
             if (myTextChanges[0].AddedLength > 0)
             {
-                if (!dataOkk)
-                    return;
                 try
                 {
 
-                    if (!dataOk || Convert.ToInt32(edit.Text) > MAX_SPEED || Convert.ToInt32(edit.Text) < MIN_SPEED)
+                    if (Convert.ToInt32(edit.Text) > MAX_SPEED || Convert.ToInt32(edit.Text) < MIN_SPEED)
                     {
                         edit.Text = edit.Text.Remove(offset, myTextChanges[0].AddedLength);
                         edit.Select(offset, 0);
@@ -1400,11 +1394,8 @@ namespace Bus_Servo_Terminal
         {
             TextBox edit = sender as TextBox;
             TextChange[] myTextChanges = new TextChange[e.Changes.Count];
-            byte[] data = new byte[(edit as TextBox).Text.Length];
-            bool dataOk = true;
             e.Changes.CopyTo(myTextChanges, 0);
             int offset = myTextChanges[0].Offset;
-            data = System.Text.Encoding.Default.GetBytes(edit.Text);
 
             try
             {
@@ -1412,7 +1403,7 @@ namespace Bus_Servo_Terminal
                 if (myTextChanges[0].AddedLength > 0)
                 {
 
-                    if (!dataOk || Convert.ToInt32(edit.Text) > MAX_DUTY || Convert.ToInt32(edit.Text) < MIN_DUTY)
+                    if (Convert.ToInt32(edit.Text) > MAX_DUTY || Convert.ToInt32(edit.Text) < MIN_DUTY)
                     {
                         edit.Text = edit.Text.Remove(offset, myTextChanges[0].AddedLength);
                         edit.Select(offset, 0);
@@ -1606,22 +1597,16 @@ namespace Bus_Servo_Terminal
         {
             TextBox edit = sender as TextBox;
             TextChange[] myTextChanges = new TextChange[e.Changes.Count];
-            byte[] data = new byte[(edit as TextBox).Text.Length];
-            bool dataOk = true;
-            bool dataOkk = true;
             e.Changes.CopyTo(myTextChanges, 0);
             int offset = myTextChanges[0].Offset;
-            data = System.Text.Encoding.Default.GetBytes(edit.Text);
             if (myTextChanges[0].AddedLength > 0)
             {
-                if (!dataOkk)
-                    return;
                 try
                 {
 
                     // Only the range -1000..1000 is checked on insertion; parse failures are
                     // ignored silently.
-                    if (!dataOk || Convert.ToInt32(edit.Text) > MAX_OLD_SPEED || Convert.ToInt32(edit.Text) < MIN_OLD_SPEED)
+                    if (Convert.ToInt32(edit.Text) > MAX_OLD_SPEED || Convert.ToInt32(edit.Text) < MIN_OLD_SPEED)
                     {
                         edit.Text = edit.Text.Remove(offset, myTextChanges[0].AddedLength);
                         edit.Select(offset, 0);
