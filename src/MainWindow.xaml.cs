@@ -480,8 +480,8 @@ namespace Bus_Servo_Terminal
             checkSum = ((~checkSum) & 0xff);
             lengthThread = length + 3;
             dataThreadSend[length + 2] = (byte)checkSum;
-            Thread cpuProcess = new Thread(WriteDataThread);
-            cpuProcess.Start(dataThreadSend.Take(lengthThread).ToArray());
+            Thread writeThread = new Thread(WriteDataThread);
+            writeThread.Start(dataThreadSend.Take(lengthThread).ToArray());
         }
 
         /// <summary>
